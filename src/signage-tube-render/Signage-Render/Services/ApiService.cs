@@ -63,7 +63,7 @@ public class ApiService
 
     public Uri ResolveUrl(string url)
     {
-        if (Uri.TryCreate(url, UriKind.Absolute, out var absoluteUri))
+        if (!url.StartsWith('/') && Uri.TryCreate(url, UriKind.Absolute, out var absoluteUri))
             return absoluteUri;
 
         return new Uri(_httpClient.BaseAddress!, url.TrimStart('/'));
