@@ -6,10 +6,11 @@ if (args.Length < 2)
     return 1;
 }
 
-var api = new ApiService(args[0], args[1]);
+var serverUrl = ApiService.NormalizeBaseUrl(args[0]);
+var api = new ApiService(serverUrl, args[1]);
 if (!await api.TestConnectionAsync())
 {
-    Console.Error.WriteLine($"Cannot reach the SignageTube server at {ApiService.NormalizeBaseUrl(args[0])} with this API key.");
+    Console.Error.WriteLine($"Cannot reach the SignageTube server at {serverUrl} with this API key.");
     return 1;
 }
 
@@ -26,7 +27,7 @@ Console.CancelKeyPress += (_, e) =>
     stop.Cancel();
 };
 
-Console.WriteLine($"Connected to {ApiService.NormalizeBaseUrl(args[0])}; polling for render jobs every 10 seconds (Ctrl+C stops).");
+Console.WriteLine($"Connected to {serverUrl}; polling for render jobs every 10 seconds (Ctrl+C stops).");
 while (!stop.IsCancellationRequested)
 {
     try
