@@ -34,7 +34,8 @@ public class Sequence : OneBasedCollection<Effect>
         return effect;
     }
 
-    // Takes object: the runtime binder matches the caller's static type, as COM's IDispatch would not need.
+    // Takes object: AutomaticAnimationPolicy passes the effect typed as object, and the runtime binder
+    // matches that static type (COM binds it late, through IDispatch).
     public Effect Clone(object effect, int index)
     {
         var timing = ((Effect)effect).Timing;
