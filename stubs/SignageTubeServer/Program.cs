@@ -58,7 +58,7 @@ api.MapPost("/{id}/upload", IResult (string id, UploadChunk chunk) =>
         var path = Path.Combine(outputFolder, id + ".mp4");
         var held = File.Exists(path) ? new FileInfo(path).Length : 0;
         if (chunk.Offset != held)
-            return Results.Conflict(new { expectedOffset = held });
+            return Results.Conflict(new { expectedOffset = held, renderedFileUrl = $"/files/rendered/{id}.mp4", renderedFileSize = held });
         using (var stream = new FileStream(path, FileMode.Append))
             stream.Write(Convert.FromBase64String(chunk.ContentBase64));
         held = new FileInfo(path).Length;

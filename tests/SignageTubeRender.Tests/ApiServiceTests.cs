@@ -63,6 +63,9 @@ public class ApiServiceTests(ApiServiceTests.Decks server) : IClassFixture<ApiSe
 
         // The server already holds the first chunk, as after a reply that was lost.
         await server.Api().UploadRenderedFileAsync(item.Id, firstChunk, CancellationToken.None);
+        // Sent again, a final chunk that the server holds still confirms the upload.
+        var held = await server.Api().UploadRenderedFileAsync(item.Id, firstChunk, CancellationToken.None);
+        Assert.Equal($"/files/rendered/{item.Id}.mp4", held.RenderedFileUrl);
         var upload = await server.Api().UploadRenderedFileAsync(item.Id, whole, CancellationToken.None);
 
         Assert.Equal(video.Length, upload.RenderedFileSize);

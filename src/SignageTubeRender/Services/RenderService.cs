@@ -620,6 +620,8 @@ namespace SignageTubeRender.Services
             {
                 if (!string.IsNullOrEmpty(pptxPath) && File.Exists(pptxPath))
                     File.Delete(pptxPath);
+                if (!string.IsNullOrEmpty(outputPath) && File.Exists(outputPath))
+                    File.Delete(outputPath);
             }
             catch
             {

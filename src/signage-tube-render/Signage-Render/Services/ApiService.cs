@@ -216,7 +216,12 @@ public class ApiService
                     && TryReadExpectedOffset(responseBody, out var alreadyUploadedOffset)
                     && alreadyUploadedOffset == offset + bytesRead)
                 {
-                    return null;
+                    if (!isFinalChunk)
+                        return null;
+                    var heldUpload = JsonSerializer.Deserialize<RenderUploadResponse>(
+                        responseBody,
+                        new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    return string.IsNullOrEmpty(heldUpload?.RenderedFileUrl) ? null : heldUpload;
                 }
 
                 if (!IsTransientStatusCode(response.StatusCode) || attempt == maxAttempts)
