@@ -56,13 +56,14 @@ api.MapPost("/{id}/upload", IResult (string id, UploadChunk chunk) =>
     lock (item)
     {
         var path = Path.Combine(outputFolder, id + ".mp4");
+        var renderedFileUrl = $"/files/rendered/{id}.mp4";
         var held = File.Exists(path) ? new FileInfo(path).Length : 0;
         if (chunk.Offset != held)
-            return Results.Conflict(new { expectedOffset = held, renderedFileUrl = $"/files/rendered/{id}.mp4", renderedFileSize = held });
+            return Results.Conflict(new { expectedOffset = held, renderedFileUrl, renderedFileSize = held });
         using (var stream = new FileStream(path, FileMode.Append))
             stream.Write(Convert.FromBase64String(chunk.ContentBase64));
         held = new FileInfo(path).Length;
-        return Results.Ok(new { renderedFileUrl = $"/files/rendered/{id}.mp4", renderedFileSize = held, uploadedBytes = held, complete = chunk.FinalChunk });
+        return Results.Ok(new { renderedFileUrl, renderedFileSize = held, uploadedBytes = held, complete = chunk.FinalChunk });
     }
 });
 api.MapPost("/{id}/complete", (string id, Completion completion) => Update(id, item =>
