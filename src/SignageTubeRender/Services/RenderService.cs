@@ -52,8 +52,7 @@ namespace SignageTubeRender.Services
 
                 // Render in an attempt-specific temporary file so transient player/firewall
                 // locks cannot permanently block the stable per-source render job.
-                string outputDirectory = _tempPath;
-                tempOutputPath = Path.Combine(outputDirectory, $"{item.Id}-{Guid.NewGuid():N}.mp4");
+                tempOutputPath = Path.Combine(_tempPath, $"{item.Id}-{Guid.NewGuid():N}.mp4");
 
                 Log("INFO", "Creating native PowerPoint video with timings, transitions, animations, narration, audio, and embedded media...");
                 int slideCount = await CreateNativePowerPointVideoAsync(
@@ -67,9 +66,9 @@ namespace SignageTubeRender.Services
 
                 Log("INFO", $"Rendered as {fileName} ({outputFile.Length / 1024} KB)");
 
-                var rasterDurationMs = ReadMp4DurationMilliseconds(tempOutputPath);
-                if (rasterDurationMs > 0)
-                    Log("INFO", $"Video duration: {TimeSpan.FromMilliseconds(rasterDurationMs):hh\\:mm\\:ss}");
+                var videoDurationMs = ReadMp4DurationMilliseconds(tempOutputPath);
+                if (videoDurationMs > 0)
+                    Log("INFO", $"Video duration: {TimeSpan.FromMilliseconds(videoDurationMs):hh\\:mm\\:ss}");
                 else
                     Log("WARN", "PowerPoint completed the video, but its duration metadata could not be read");
 
@@ -82,7 +81,7 @@ namespace SignageTubeRender.Services
                 await _api.MarkCompletedAsync(
                     item.Id, upload.RenderedFileUrl, upload.RenderedFileSize,
                     (int)stopwatch.ElapsedMilliseconds,
-                    rasterDurationMs,
+                    videoDurationMs,
                     slideCount);
 
                 return true;
