@@ -140,7 +140,6 @@ public class DatabaseService
         using var connection = CreateConnection();
 
         var sql = "SELECT folder_guid FROM companies WHERE id = @CompanyId";
-        var result = await connection.QueryFirstOrDefaultAsync<string?>(sql, new { CompanyId = companyId });
-        return result;
+        return await connection.QueryFirstOrDefaultAsync<string?>(sql, new { CompanyId = companyId });
     }
 }
